@@ -13,18 +13,18 @@ namespace GarriRex {
     private bool verified;
     internal ClientForm(Connection connection) : base("园区租赁 · 员工电脑接入") {
       this.connection=connection; Size=new Size(950,740);
-      Row(LabelText("连接原账套，不复制账本，不重新注册管理员",true));
+      Row(LabelText("连接原账套，不复制账本，不重新注册管理员",true),false);
       Row(new TextBox{ReadOnly=true,Multiline=true,Height=125,ScrollBars=ScrollBars.Vertical,BackColor=Color.White,
-        Text="主机地址："+connection.origin+"\r\n账套标识："+connection.serverId+"\r\nCA SHA-256（必须独立核对）：\r\n"+connection.Fingerprint()+"\r\n叶证书到期："+connection.expiresAt});
-      Row(LabelText("请与负责人独立核对指纹；不认识发件人或指纹不符时请停止。须与主机处于同一办公网段，勿忽略证书警告。"));
-      Row(fingerprint); Row(consent); Row(Output,true);
+        Text="主机地址："+connection.origin+"\r\n账套标识："+connection.serverId+"\r\nCA SHA-256（必须独立核对）：\r\n"+connection.Fingerprint()+"\r\n叶证书到期："+connection.expiresAt},false);
+      Row(LabelText("请与负责人独立核对指纹；不认识发件人或指纹不符时请停止。须与主机处于同一办公网段，勿忽略证书警告。",false),false);
+      Row(fingerprint,false); Row(consent,false); Row(Output,true);
       connect=Button("同意添加证书并验证主机",async delegate{await Connect(true);},true);
       retry=Button("仅重试连接（不添加信任）",async delegate{await Connect(false);},true);
       shortcut=Button("创建桌面入口并打开",async delegate{await Open(true);},true);
       browser=Button("仅打开浏览器",async delegate{await Open(false);},true);
-      Row(Buttons(connect,retry,shortcut,browser));
-      Row(Buttons(Button("撤销本工具新增的信任和入口",async delegate{await Revoke();},true),Button("关闭",delegate{Close();},false)));
-      Row(LabelText("连接成功后，使用已有业务账号登录。IP 变化或证书一年到期时，先同步或导出草稿，再联系负责人重新配置并发包。"));
+      Row(Buttons(connect,retry,shortcut,browser),false);
+      Row(Buttons(Button("撤销本工具新增的信任和入口",async delegate{await Revoke();},true),Button("关闭",delegate{Close();},false)),false);
+      Row(LabelText("连接成功后，使用已有业务账号登录。IP 变化或证书一年到期时，先同步或导出草稿，再联系负责人重新配置并发包。",false),false);
       Actions.Add(fingerprint);Actions.Add(consent);
       Output.Text="尚未添加证书、创建入口或联系主机。先核对上方地址与指纹。\r\n负责人必须先关闭主机向导，让主机恢复运行。";
       // Expired packages still reach Revoke; only connect and open are gated on expiry.

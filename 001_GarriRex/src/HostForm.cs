@@ -4,7 +4,7 @@ using System.Linq;
 using System.Windows.Forms;
 namespace GarriRex {
  internal sealed class HostForm:WizardForm {
-  readonly ICoreLan core; readonly bool beginner,firstSetup; OfficeSelection office; LanStatus status; HostState state; readonly ComboBox adapter;readonly CheckBox domain,drafts,firewall,trust;readonly TextBox share;readonly Label context,completion;readonly Button start,disable,open,close;internal int ExitCode{get;private set;}
+  readonly ICoreLan core; readonly bool beginner,firstSetup; OfficeSelection office; LanStatus status; HostState state; readonly ComboBox adapter=new ComboBox{DropDownStyle=ComboBoxStyle.DropDownList,Width=700};readonly CheckBox domain=new CheckBox{Text="同时允许公司域网络",AutoSize=true},drafts=new CheckBox{Text="已确认所有员工草稿已同步或导出，主机已停止",AutoSize=true},firewall=new CheckBox{Text="同意经 Windows 授权，仅为所选办公室子网添加窄范围防火墙规则",AutoSize=true},trust=new CheckBox{Text="同意为主机当前 Windows 用户添加并信任本次生成的 CA 证书",AutoSize=true};readonly TextBox share=new TextBox{ReadOnly=true,Width=560};readonly Label context,completion;readonly Button start,disable,open,close;internal int ExitCode{get;private set;}
   internal HostForm(ICoreLan core):this(core,false){}
   /// <summary>
   /// ExitCode starts at 1 so the host stays stopped unless a later read-back proves otherwise.
@@ -71,10 +71,10 @@ namespace GarriRex {
      // being silently replaced.
      if(existing!=null&&existing.runId!=state.runId){var archive=System.IO.Path.Combine(journal.Directory,"已停用-"+existing.runId+".json");var expected=Product.Utf8.GetBytes(Json.Encode(existing,128*1024)+"\r\n");if(!NativeFiles.Exists(archive))Paths.WriteNew(archive,expected);else if(!Product.Equal(Paths.Read(archive,64*1024,false),expected))throw new System.IO.IOException("旧向导归属存档已变化，未覆盖。");}
      // The state is journaled before any effect runs, and again after each phase via
-     // afterJournalSave, so an interrupted run resumes from the last saved phase. Core restore and
-     // the final commit are skipped here; the host window restarts the host after this wizard
-     // closes.
-     journal.Save(state);HostWorkflow.Continue(state,new WindowsHostEffects(core,new CurrentUserTrustStore(ConfirmOnUi)),skipCoreRestore:true,skipConfirmedCommit:true,skipPublicSaved:true,afterJournalSave:()=>{journal.Save(state);ReportProgress(PhaseText(state.phase));});
+     // the save action, so an interrupted run resumes from the last saved phase. The consents are
+     // the three check boxes, or the confirmation box in the simple window; the host window
+     // restarts the host after this wizard closes.
+     journal.Save(state);HostWorkflow.Continue(state,new WindowsHostEffects(core,new CurrentUserTrustStore(ConfirmOnUi)),beginner||drafts.Checked,beginner||firewall.Checked,beginner||trust.Checked,()=>{journal.Save(state);ReportProgress(PhaseText(state.phase));});
     }status=core.Status();var text=beginner?"连接已准备。让同事打开软件搜索主机，再到“系统管理 → 连接同事电脑”核对配对码。":state.Summary()+"\r\n\r\nCA SHA-256（供员工独立核对）：\r\n"+state.ReadConnection().Fingerprint()+"\r\n\r\n请关闭返回主机，等待主机恢复；再把完整员工接入文件夹发给员工。";if(HostWorkflow.ResumeExitCode(status,state)!=0)throw new System.IO.IOException("操作后回读状态尚不满足恢复主机条件；关闭后主机将保持停止，请刷新核对。\r\n"+state.Summary());ExitCode=0;return text;});Display();if(beginner&&ExitCode==0&&status!=null&&status.lanEnabled)Close();}
   /// <summary>
   /// In expert mode, all three confirmations are required before disabling, because disabling also
@@ -85,9 +85,9 @@ namespace GarriRex {
    // since none can be shown to belong to this wizard.
    if(MessageBox.Show(this,beginner?"关闭后，同事将暂时无法连接。请先让同事同步或导出未同步工作。\r\n\r\n只移除本程序新增的连接规则和证书，账号、账本及办公网络类型不变。员工电脑的图标和证书需在员工电脑上移除。":"确认恢复原本机网址？所有设备须先同步或导出草稿。\r\n只删除本工具可证明新增且完整匹配的规则/主机用户证书。员工电脑须各自撤销。保留账本、备份、原配置、证书与接入包。","明确停用局域网",MessageBoxButtons.YesNo,MessageBoxIcon.Warning,MessageBoxDefaultButton.Button2)!=DialogResult.Yes)return;ExitCode=1;await Run(()=>{status=core.Status();state=LoadState(status);if(state==null){if(!status.recoveryAvailable&&!status.lanEnabled)throw new System.IO.IOException("没有可恢复的本工具配置。");core.Disable();status=core.Status();ExitCode=HostWorkflow.ResumeExitCode(status,null);if(ExitCode!=0)throw new System.IO.IOException("恢复后回读状态不完整，主机将保持停止；没有删除任何归属不明的规则或证书。");return"原本机网络配置已恢复。\r\n缺少当前用户的向导归属记录：没有删除任何防火墙规则或证书。请维护人员核对原操作用户与记录，不能假定清理完成。";}
     // Disabling goes ahead only if the journal on disk still equals the state loaded in this Run.
-    // It tolerates user trust already being absent and public removal already being complete, so a
-    // half-finished disable can be retried.
-    using(var journal=new RecordFile(HostState.JournalDirectory(status.configFile),"state.json")){var current=journal.Read();if(current==null||Json.Encode(Json.Decode<HostState>(current,64*1024),128*1024)!=Json.Encode(state,128*1024))throw new System.IO.IOException("另一向导窗口已更新归属记录；请刷新后重试，未覆盖。");var resumed=state;HostWorkflow.Disable(resumed,new WindowsHostEffects(core,new CurrentUserTrustStore(ConfirmOnUi)),confirmUserTrustMayBeAbsent:true,confirmPublicRemovalMayBeComplete:true,afterJournalSave:()=>{journal.Save(state);ReportProgress(PhaseText(state.phase));});}
+    // The consents are the check boxes, or the confirmation box in the simple window; Disable
+    // skips what an earlier attempt finished, so a half-finished disable can be retried.
+    using(var journal=new RecordFile(HostState.JournalDirectory(status.configFile),"state.json")){var current=journal.Read();if(current==null||Json.Encode(Json.Decode<HostState>(current,64*1024),128*1024)!=Json.Encode(state,128*1024))throw new System.IO.IOException("另一向导窗口已更新归属记录；请刷新后重试，未覆盖。");var resumed=state;HostWorkflow.Disable(resumed,new WindowsHostEffects(core,new CurrentUserTrustStore(ConfirmOnUi)),beginner||drafts.Checked,beginner||(firewall.Checked&&trust.Checked),()=>{journal.Save(state);ReportProgress(PhaseText(state.phase));});}
     status=core.Status();if(HostWorkflow.ResumeExitCode(status,state)!=0)throw new System.IO.IOException("恢复后回读状态不完整，主机将保持停止，请刷新核对。\r\n"+state.Summary());ExitCode=0;return beginner?"同事连接已关闭，返回软件可继续在这台电脑记账。":state.Summary()+"\r\n\r\n请关闭返回主机。员工电脑的证书/入口需用各自接入工具撤销；预先存在的信任与规则会保留。";});Display();}
  }
 }

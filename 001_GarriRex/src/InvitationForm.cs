@@ -29,10 +29,10 @@ namespace GarriRex
             Size = new System.Drawing.Size(640, 470);
             MinimumSize = new System.Drawing.Size(600, 440);
 
-            Row(LabelText("开通员工账号", bold: true));
-            Row(LabelText("接下来设置你的用户名和密码。"));
-            Row(LabelText("继续将为当前 Windows 用户添加并信任公司证书。\r\n请只使用负责人发给你的邀请，不要转发。"));
-            Row(desktopEntry);
+            Row(LabelText("开通员工账号", true), false);
+            Row(LabelText("接下来设置你的用户名和密码。", false), false);
+            Row(LabelText("继续将为当前 Windows 用户添加并信任公司证书。\r\n请只使用负责人发给你的邀请，不要转发。", false), false);
+            Row(desktopEntry, false);
             // Registering the checkbox as an action lets the base form treat it with the other
             // controls that depend on the busy state.
             Actions.Add(desktopEntry);
@@ -50,7 +50,7 @@ namespace GarriRex
                 // The checkbox is read here, on the UI thread, before Run moves the work off it;
                 // the workflow only ever sees this captured value.
                 bool createEntry = desktopEntry.Checked;
-                await Run(() => workflow.Continue(consented: true, createEntry: createEntry, report: ReportProgress));
+                await Run(() => workflow.Continue(consent: true, createDesktopEntry: createEntry, progress: ReportProgress));
             }, true);
             proceed.Name = "invitation-continue";
             close = Button("取消", (sender, args) => Close(), false);
@@ -63,7 +63,7 @@ namespace GarriRex
                         "移除本程序新增的公司证书和桌面图标？\r\n原有设置、业务账号和账目不变。",
                         "移除本机连接", MessageBoxButtons.YesNo, MessageBoxIcon.Question,
                         MessageBoxDefaultButton.Button2) != DialogResult.Yes) return;
-                await Run(() => workflow.Revoke(userApproved: true));
+                await Run(() => workflow.Revoke(consent: true));
             }, true);
             revoke.Name = "invitation-revoke";
             var help = new LinkLabel
@@ -80,7 +80,7 @@ namespace GarriRex
                 MessageBoxButtons.OK,
                 MessageBoxIcon.Information);
             Actions.Add(help);
-            Row(Buttons(proceed, close, revoke, help));
+            Row(Buttons(proceed, close, revoke, help), false);
 
             Output.Text = "";
             Resize += (sender, args) => WrapLabels();

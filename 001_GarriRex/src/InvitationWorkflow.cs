@@ -105,7 +105,7 @@ namespace GarriRex
                 // Saving is a separate step, so a failed final write still reports Partial rather
                 // than throwing.
                 RevokeStep("record", delegate { record.Save(state); });
-                return revocationFailures.Count == 0 ? InvitationRevocation.Revoked : InvitationRevocation.Partial;
+                return revocationFailures.Count == 0 ? InvitationRevocation.Completed : InvitationRevocation.Partial;
             }
         }
     }

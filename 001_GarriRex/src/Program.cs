@@ -11,11 +11,6 @@ using System.Security.Principal;
 
 namespace GarriRex
 {
-    internal interface IBootstrapProbe
-    {
-        void Check(Connection connection);
-    }
-
     internal interface ICoreLan
     {
         LanStatus Status();
@@ -102,13 +97,6 @@ namespace GarriRex
         int GetConnectivity();
         int GetCategory();
         void SetCategory(int category);
-    }
-
-    internal interface ITrustStore
-    {
-        bool Contains(byte[] certificate);
-        bool AddIfAbsent(byte[] certificate);
-        void RemoveExact(byte[] certificate);
     }
 
     internal enum InvitationRevocation
