@@ -33,7 +33,6 @@ internal sealed class FirewallPlan {
     /// <summary>Windows firewall profile bits: 2 is private, 1 is domain; public (4) is never set.</summary>
     internal int Profiles { get { return 2 | (includeDomain ? 1 : 0); } }
     internal FirewallRule Expected() {
-        Validate();
         return new FirewallRule {
             name = Name, application = Program, description = "园区租赁：仅允许所选办公室子网访问本机" + (discovery ? "同网发现" : "HTTPS"),
             grouping = "园区租赁局域网", protocol = discovery ? 17 : 6,
