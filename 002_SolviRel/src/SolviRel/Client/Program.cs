@@ -25,6 +25,7 @@ static class Program {
                 ClientWindow window = null;
                 using (var notices = new WindowsNotices(target => window.OpenTarget(target)))
                 using (window = new ClientWindow(options, state, notices)) {
+                    // The window's handle exists before Listen, so the pipe thread has a window to post to.
                     IntPtr handle = window.Handle;
                     single.Listen(target => window.BeginInvoke((MethodInvoker)(() => window.OpenTarget(target))),
                         error => window.BeginInvoke((MethodInvoker)(() => window.SetStatus(Safe(error.Message), error))),
