@@ -17,6 +17,8 @@ public class InvitationTests {
     [Fact]
     public void BuiltToolAloneIsTheRequiredPeWithoutInvitation() {
         Assert.Null(InvitationPacket.Parse(Fixtures.ClientExe));
+        var manifest = Json.Object(System.IO.File.ReadAllText(Fixtures.Root("001_GarriRex", "lan-windows", "build.json")), 65536);
+        Assert.Equal(Product.Hash(Fixtures.ClientExe), Json.String((Dictionary<string, object>)manifest["executableSha256"], "员工电脑接入.exe"));
         Assert.Throws<InvitationException>(() => InvitationPacket.Parse(new byte[4096]));
     }
 

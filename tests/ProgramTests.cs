@@ -15,8 +15,8 @@ public class ProgramTests {
         int code;
         Assert.Contains("--make-certificate --to", Run("局域网配置.exe", "--help", out code)); Assert.Equal(0, code);
         Assert.Contains("--validate-invitation --invitation-file", Run("员工电脑接入.exe", "--help", out code)); Assert.Equal(0, code);
-        var failure = Json.Object(Run("局域网配置.exe", "--plan-firewall --bogus 1", out code).Trim(), 65536);
-        Assert.Equal(1, code); Assert.Equal("failed", Json.String(failure, "state"));
+        var failure = Json.Object(Run("局域网配置.exe", "--make-certificate --to x --address 192.168.1.20 --port 8443 --server-id x --firewall-apply", out code).Trim(), 65536);
+        Assert.Equal(1, code); Assert.Equal("failed", Json.String(failure, "state")); Assert.Contains("--firewall-apply", Json.String(failure, "error"));
     }
 
     sealed class Core : ICoreLan {
