@@ -15,8 +15,9 @@ static class Program {
     static int Main(string[] args) {
         try {
             var options = Options.Parse(args);
-            string local = Paths.Absolute(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify), false);
-            string root = Path.Combine(local, options.Isolated ? "SolviRel.Client-isolated" : "SolviRel.Client");
+            // ClientState checks the folder: a local absolute path of at most 190 characters.
+            string root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify),
+                options.Isolated ? "SolviRel.Client-isolated" : "SolviRel.Client");
             using (var single = new SingleClient(root)) {
                 if (!single.Owns) { single.Forward(null); return 0; }
                 Application.EnableVisualStyles();
