@@ -52,8 +52,9 @@ internal sealed class FirewallPlan {
         return args.ToArray();
     }
     internal FirewallPlan DiscoveryPlan() {
-        return new FirewallPlan { programDirectory = programDirectory, serverId = serverId, runId = runId, ownerSid = ownerSid, address = address,
-            prefixLength = prefixLength, port = port, includeDomain = includeDomain, discovery = true, officeNetwork = officeNetwork };
+        var plan = (FirewallPlan)MemberwiseClone();
+        plan.discovery = true;
+        return plan;
     }
 }
 }
