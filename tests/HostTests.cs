@@ -101,7 +101,7 @@ public class HostTests {
         Assert.Equal(new object[] { 6, "8443", "192.168.1.20", "192.168.1.0/24", 3, 1, 1, true, false }, new object[] { rule.protocol, rule.localPorts, rule.localAddress, rule.remoteAddress, rule.profiles, rule.direction, rule.action, rule.enabled, rule.edgeTraversal });
         Assert.Equal(Plan().Program, rule.application);
         var discovery = Plan().DiscoveryPlan().Expected();
-        Assert.Equal(new object[] { 17, "48765", "192.168.1.0/24", 2 }, new object[] { discovery.protocol, discovery.localPorts, discovery.remoteAddress, discovery.profiles });
+        Assert.Equal(new object[] { 17, "48765", "*", "192.168.1.0/24", 2 }, new object[] { discovery.protocol, discovery.localPorts, discovery.localAddress, discovery.remoteAddress, discovery.profiles });
         Assert.NotEqual(rule.name, discovery.name);
         Assert.False(rule.Same(discovery));
     }

@@ -1,7 +1,8 @@
 /*
  * One narrow inbound rule this wizard asks the elevated helper to add or remove: the host's bundled
  * node.exe, on the chosen office address, reachable only from that address's subnet, for one
- * server and one run. The discovery plan is the same rule for UDP 48765.
+ * server and one run. The discovery plan is the same rule for UDP 48765 on any local address, since
+ * the clients' discover datagram is sent to the broadcast address, not to the host's own.
  */
 using System.Collections.Generic;
 using System.Globalization;
@@ -37,7 +38,7 @@ internal sealed class FirewallPlan {
             name = Name, application = Program, description = "园区租赁：仅允许所选办公室子网访问本机" + (discovery ? "同网发现" : "HTTPS"),
             grouping = "园区租赁局域网", protocol = discovery ? 17 : 6,
             localPorts = (discovery ? DiscoveryPort : port).ToString(CultureInfo.InvariantCulture), remotePorts = "*",
-            localAddress = address, remoteAddress = Network.Subnet(address, prefixLength), profiles = Profiles,
+            localAddress = discovery ? "*" : address, remoteAddress = Network.Subnet(address, prefixLength), profiles = Profiles,
             direction = 1, action = 1, enabled = true, edgeTraversal = false, interfaceTypes = "All", interfaces = "", service = ""
         };
     }
