@@ -101,6 +101,42 @@ public class ClientTests {
     }
 
     [Fact]
+    public void EachNoticeOpensItsOwnTargetUntilClickedOrCleared() {
+        var opened = new List<string>();
+        using (var notices = new WindowsNotices(target => opened.Add(target.kind))) {
+            foreach (var notice in new[] { "n-1 notifications", "n-2 contract", "n-3 bill", "n-1 payment" })
+                notices.Show(notice.Split(' ')[0], "园区租赁 · 待办提醒", "有待处理事项，点击查看。", new NoticeTarget { kind = notice.Split(' ')[1] });
+            notices.Clicked("n-2"); notices.Clicked("n-1"); notices.Clicked("n-1");
+            notices.Clear(); notices.Clicked("n-3");
+            Assert.Equal(new[] { "contract", "payment" }, opened);
+        }
+    }
+
+    [Fact]
+    public void JoinBeginsAfreshAfterAFailedPairing() {
+        using (var host = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+        using (var session = new PairingSession(CancellationToken.None)) {
+            var offer = new Offer { Peer = (IPEndPoint)host.Client.LocalEndPoint, Name = "前台主机", Origin = "https://192.168.1.20:8443", ServerId = Fixtures.ServerId };
+            var sessions = new List<string>();
+            var answering = Task.Run(() => {
+                while (sessions.Count < 2) {
+                    IPEndPoint client = null;
+                    var begin = Json.Object(Product.Utf8.GetString(host.Receive(ref client)), 65536); sessions.Add(Json.String(begin, "session"));
+                    byte[] key = Product.Utf8.GetBytes(Json.Encode(new { protocol = 1, kind = "pair-key", session = sessions.Last(), publicKey = "", unexpected = true }));
+                    host.Send(key, key.Length, client);
+                }
+            });
+            for (int attempt = 0; attempt < 2; attempt++) {
+                var failure = Record.Exception(() => session.Begin(offer));
+                if (failure is TypeLoadException && Type.GetType("Mono.Runtime") != null) return; // Mono lacks CNG's ECDiffieHellmanCng.
+                Assert.Equal("JSON 字段与约定不符。", Assert.IsType<IOException>(failure).Message);
+            }
+            answering.Wait();
+            Assert.Equal(2, sessions.Distinct().Count());
+        }
+    }
+
+    [Fact]
     public void ApprovalIsAcceptedOnlyWithItsMacAndForTheChosenCompany() {
         var material = new PairingMaterial { Encryption = new byte[32], Authentication = new byte[32] };
         new Random(7).NextBytes(material.Encryption); new Random(8).NextBytes(material.Authentication);

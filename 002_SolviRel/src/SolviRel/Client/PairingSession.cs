@@ -96,8 +96,9 @@ sealed class PairingSession : IDisposable {
         return null;
     }
 
+    /// <summary>Starts a pairing with this host; a later call, such as a retry after a failed host check, starts afresh.</summary>
     internal void Begin(Offer offer) {
-        if (ecdh != null) throw new IOException("配对已经开始，请重新搜索后再试。");
+        Reset();
         this.offer = offer; session = Random(16);
         var own = new ECDiffieHellmanCng(256); ecdh = own;
         string key = Convert.ToBase64String(new byte[] { 4 }.Concat(own.PublicKey.ToByteArray().Skip(8)).ToArray());
@@ -151,10 +152,13 @@ sealed class PairingSession : IDisposable {
 
     internal static byte[] Mac(byte[] key, string text) { using (var hmac = new HMACSHA256(key)) return hmac.ComputeHash(Product.Utf8.GetBytes(text)); }
 
-    public void Dispose() {
-        socket.Close();
+    /// <summary>Ends the earlier pairing, if any: its ECDH key is disposed, its derived keys cleared, and its code and connection dropped.</summary>
+    void Reset() {
         if (ecdh != null) ecdh.Dispose();
         if (material != null) { Array.Clear(material.Encryption, 0, material.Encryption.Length); Array.Clear(material.Authentication, 0, material.Authentication.Length); }
+        ecdh = null; material = null; Code = null; Connection = null;
     }
+
+    public void Dispose() { socket.Close(); Reset(); }
 }
 }

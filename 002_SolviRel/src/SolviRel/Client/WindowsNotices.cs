@@ -1,41 +1,56 @@
 /*
  * Windows notifications through WinForms' NotifyIcon: a balloon notification that Windows shows in
- * its notification area, and a click on it opens the notice's target in the window. The WinRT toast
- * API for net48 is not used.
+ * its notification area, one icon per notice, and a click on it opens that notice's target in the
+ * window. The WinRT toast API for net48 is not used.
  */
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Windows.Forms;
 
 namespace SolviRel.Client {
 sealed class WindowsNotices : IDisposable {
-    readonly NotifyIcon icon = new NotifyIcon { Icon = SystemIcons.Information, Text = "园区租赁 · 提醒", Visible = false };
+    readonly Dictionary<string, NotifyIcon> icons = new Dictionary<string, NotifyIcon>();
+    readonly Dictionary<string, NoticeTarget> targets = new Dictionary<string, NoticeTarget>();
     readonly Action<NoticeTarget> open;
-    NoticeTarget shown;
 
-    internal WindowsNotices(Action<NoticeTarget> open) {
-        this.open = open;
-        icon.BalloonTipClicked += delegate { var target = shown; Clear(); open(target); };
-    }
+    internal WindowsNotices(Action<NoticeTarget> open) { this.open = open; }
 
     /// <summary>
-    /// Windows shows one balloon per icon at a time, so a later notice replaces the earlier one and
-    /// its target.
+    /// Windows shows one balloon per icon, so each tag gets its own icon and target; a later notice
+    /// with the same tag replaces that tag's notice only.
     /// </summary>
     internal string Show(string tag, string title, string text, NoticeTarget target) {
         if (string.IsNullOrEmpty(tag) || target == null) throw new IOException("通知内容无效。");
         target.Validate();
-        shown = target;
-        icon.Visible = true;
+        Remove(tag);
+        var icon = new NotifyIcon { Icon = SystemIcons.Information, Text = "园区租赁 · 提醒", Visible = true };
+        icon.BalloonTipClicked += delegate { Clicked(tag); };
+        icons[tag] = icon; targets[tag] = target;
         icon.ShowBalloonTip(10000, title, text, ToolTipIcon.Info);
         return "Windows 通知已发送。若没有看到，请检查 Windows 的通知设置和专注助手。";
     }
 
-    internal void Clear() { shown = null; icon.Visible = false; }
+    /// <summary>A click on a notice removes it and opens its own target; a notice already gone opens nothing.</summary>
+    internal void Clicked(string tag) {
+        NoticeTarget target;
+        if (!targets.TryGetValue(tag, out target)) return;
+        Remove(tag); open(target);
+    }
+
+    void Remove(string tag) {
+        NotifyIcon icon;
+        if (!icons.TryGetValue(tag, out icon)) return;
+        icons.Remove(tag); targets.Remove(tag);
+        icon.Visible = false; icon.Dispose();
+    }
+
+    internal void Clear() { foreach (var tag in icons.Keys.ToList()) Remove(tag); }
 
     internal static string Quote(string text) { return GarriRex.Arguments.Quote(text); }
 
-    public void Dispose() { icon.Visible = false; icon.Dispose(); }
+    public void Dispose() { Clear(); }
 }
 }
