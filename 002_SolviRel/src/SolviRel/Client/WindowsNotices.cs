@@ -12,8 +12,8 @@ using System.Windows.Forms;
 
 namespace SolviRel.Client {
 sealed class WindowsNotices : IDisposable {
+    /// <summary>One icon per tag; each icon's Tag holds its notice's target.</summary>
     readonly Dictionary<string, NotifyIcon> icons = new Dictionary<string, NotifyIcon>();
-    readonly Dictionary<string, NoticeTarget> targets = new Dictionary<string, NoticeTarget>();
     readonly Action<NoticeTarget> open;
 
     internal WindowsNotices(Action<NoticeTarget> open) { this.open = open; }
@@ -26,24 +26,25 @@ sealed class WindowsNotices : IDisposable {
         if (string.IsNullOrEmpty(tag) || target == null) throw new IOException("通知内容无效。");
         target.Validate();
         Remove(tag);
-        var icon = new NotifyIcon { Icon = SystemIcons.Information, Text = "园区租赁 · 提醒", Visible = true };
+        var icon = new NotifyIcon { Icon = SystemIcons.Information, Text = "园区租赁 · 提醒", Tag = target, Visible = true };
         icon.BalloonTipClicked += delegate { Clicked(tag); };
-        icons[tag] = icon; targets[tag] = target;
+        icons[tag] = icon;
         icon.ShowBalloonTip(10000, title, text, ToolTipIcon.Info);
         return "Windows 通知已发送。若没有看到，请检查 Windows 的通知设置和专注助手。";
     }
 
     /// <summary>A click on a notice removes it and opens its own target; a notice already gone opens nothing.</summary>
     internal void Clicked(string tag) {
-        NoticeTarget target;
-        if (!targets.TryGetValue(tag, out target)) return;
+        NotifyIcon icon;
+        if (!icons.TryGetValue(tag, out icon)) return;
+        var target = (NoticeTarget)icon.Tag;
         Remove(tag); open(target);
     }
 
     void Remove(string tag) {
         NotifyIcon icon;
         if (!icons.TryGetValue(tag, out icon)) return;
-        icons.Remove(tag); targets.Remove(tag);
+        icons.Remove(tag);
         icon.Visible = false; icon.Dispose();
     }
 
