@@ -79,7 +79,7 @@ namespace GarriRex {
           // the other; both results are reported together.
           try{output.Add(ClientEntry.Remove(connection,state,desktop,delegate{record.Save(state);}));}catch(Exception entryFailure){failures.Add("入口撤销未完成："+entryFailure.Message);}
           try{output.Add(Trust.Remove(new CurrentUserTrustStore(new Action<Action>(ConfirmOnUi)),connection,state.trust,Product.Sid,delegate{record.Save(state);}));}catch(Exception trustFailure){failures.Add("信任撤销未完成："+trustFailure.Message);}
-          state.connectionStatus="revoked-or-preserved-preexisting";record.Save(state);
+          state.connectionStatus=failures.Count==0?"revoked-or-preserved-preexisting":"revocation-partial";record.Save(state);
           return String.Join("\r\n",output.Concat(failures))+"\r\n没有删除浏览器配置或任何草稿。";
         }});
     }

@@ -329,19 +329,22 @@ namespace GarriRex
                 connection.RequireCurrent();
                 if (!state.coreConfigured) { Stage(state, "configuring-https", save); effects.Configure(state); state.coreConfigured = true; save(); }
                 Stage(state, "firewall", save);
+                bool resumed = state.firewallState == "planned";
                 if (state.firewallState != "added" && state.firewallState != "preexisting")
                 {
                     state.firewallState = "planned"; save();
                 }
                 // The firewall state is saved as "planned" before the elevation prompt, so a crash
-                // after the rule is added still leaves a record that this run was adding it.
-                state.firewallState = effects.AddFirewall(state) ? "added" : "preexisting"; save();
+                // after the rule is added still leaves a record that this run was adding it, and a
+                // retry from "planned" keeps the rule it finds as its own.
+                state.firewallState = effects.AddFirewall(state) || resumed ? "added" : "preexisting"; save();
                 Stage(state, "discovery-firewall", save);
+                bool resumedDiscovery = state.discoveryFirewallState == "planned";
                 if (state.discoveryFirewallState != "added" && state.discoveryFirewallState != "preexisting")
                 {
                     state.discoveryFirewallState = "planned"; save();
                 }
-                state.discoveryFirewallState = effects.AddDiscoveryFirewall(state) ? "added" : "preexisting"; save();
+                state.discoveryFirewallState = effects.AddDiscoveryFirewall(state) || resumedDiscovery ? "added" : "preexisting"; save();
                 Stage(state, "host-user-trust", save);
                 effects.AddTrust(state, connection, save);
                 Stage(state, "public-handoff", save);

@@ -120,8 +120,8 @@ namespace GarriRex
             revoke.Enabled = !Busy;
             close.Enabled = !Busy;
             close.Text = workflow.ConsentGiven ? "关闭" : "取消";
-            // The colour is only ever set here, never reset, so a later success keeps the error
-            // colour.
+            // Run resets the colour before each attempt, so only a failed last attempt is shown in
+            // the error colour.
             if (workflow.LastAttemptFailed)
             {
                 Output.ForeColor = System.Drawing.Color.FromArgb(184, 78, 72);
