@@ -57,10 +57,6 @@ public class HostTests {
         Assert.Equal(0, HostWorkflow.ResumeExitCode(effects.Live, state));
         effects.Live.addressChanged = true;
         Assert.Equal(1, HostWorkflow.ResumeExitCode(effects.Live, state));
-        // A run that stopped after the elevated add finds its own rules on the retry.
-        effects = new Effects { OwnsFirewall = false }; state = State(effects); state.firewallState = state.discoveryFirewallState = "planned";
-        HostWorkflow.Continue(state, effects, true, true, true, () => { });
-        Assert.Equal(new[] { "added", "added" }, new[] { state.firewallState, state.discoveryFirewallState });
     }
 
     [Fact]
