@@ -92,8 +92,8 @@ namespace GarriRex
         {
             // The wrap width never drops below 200 pixels, so a very narrow window still leaves
             // labels readable rather than collapsing them.
-            int width = Math.Max(200, Layout.ClientSize.Width - Layout.Padding.Horizontal - 22);
-            foreach (Control control in Layout.Controls)
+            int width = Math.Max(200, Page.ClientSize.Width - Page.Padding.Horizontal - 22);
+            foreach (Control control in Page.Controls)
             {
                 if (control is Label)
                 {

@@ -10,7 +10,7 @@ namespace GarriRex;
 
 internal class WizardForm : Form
 {
-    protected readonly TableLayoutPanel Layout = new()
+    protected readonly TableLayoutPanel Page = new()
     {
         Dock = DockStyle.Fill, ColumnCount = 1, Padding = new Padding(18), AutoScroll = true,
     };
@@ -39,7 +39,7 @@ internal class WizardForm : Form
         Size = new Size(960, 860);
         MinimumSize = new Size(790, 700);
         BackColor = Color.FromArgb(246, 249, 250);
-        Controls.Add(Layout);
+        Controls.Add(Page);
         FormClosing += (_, args) =>
         {
             // Closing is refused while Busy so a background job is not cut off halfway.
@@ -60,12 +60,12 @@ internal class WizardForm : Form
         {
             Row(operation, false);
         }
-        Layout.RowCount++;
-        Layout.RowStyles.Add(fill
+        Page.RowCount++;
+        Page.RowStyles.Add(fill
             ? new RowStyle(SizeType.Percent, 100F)
             : new RowStyle(SizeType.AutoSize));
         control.Margin = new Padding(0, 0, 0, 9);
-        Layout.Controls.Add(control, 0, Layout.RowCount - 1);
+        Page.Controls.Add(control, 0, Page.RowCount - 1);
         if (!fill)
         {
             control.Dock = DockStyle.Top;
