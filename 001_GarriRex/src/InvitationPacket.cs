@@ -327,14 +327,14 @@ namespace GarriRex
             // a valid CLI header and metadata instead.
             if (entry == 0 && directories > 14)
             {
-                uint certificateOffset = UInt32(bytes, optional + 112 + 112, limit);
-                uint certificateSize = UInt32(bytes, optional + 112 + 112 + 4, limit);
-                if (certificateSize < 72) throw Invalid();
-                int cliOffset = Rva(bytes, sections, count, certificateOffset, certificateSize, limit);
-                uint cliSize = UInt32(bytes, cliOffset + 16, limit);
-                uint cliFlags = UInt32(bytes, cliOffset + 20, limit);
-                if (UInt32(bytes, cliOffset, limit) < 72 || UInt32(bytes, cliOffset, limit) > certificateSize || (cliSize & 1) == 0
-                    || (cliSize & 18) != 0 || (cliFlags & 0xff000000) != 0x06000000 || (cliFlags & 0x00ffffff) == 0) throw Invalid();
+                uint cliAddress = UInt32(bytes, optional + 112 + 112, limit);
+                uint cliDirectorySize = UInt32(bytes, optional + 112 + 112 + 4, limit);
+                if (cliDirectorySize < 72) throw Invalid();
+                int cliOffset = Rva(bytes, sections, count, cliAddress, cliDirectorySize, limit);
+                uint cliFlags = UInt32(bytes, cliOffset + 16, limit);
+                uint entryPointToken = UInt32(bytes, cliOffset + 20, limit);
+                if (UInt32(bytes, cliOffset, limit) < 72 || UInt32(bytes, cliOffset, limit) > cliDirectorySize || (cliFlags & 1) == 0
+                    || (cliFlags & 18) != 0 || (entryPointToken & 0xff000000) != 0x06000000 || (entryPointToken & 0x00ffffff) == 0) throw Invalid();
                 uint metadataSize = UInt32(bytes, cliOffset + 12, limit);
                 if (metadataSize < 16) throw Invalid();
                 int metadataOffset = Rva(bytes, sections, count, UInt32(bytes, cliOffset + 8, limit), metadataSize, limit);
