@@ -41,8 +41,8 @@ internal static class Certificates {
         // Rounding through Unix seconds drops sub-second ticks, so the createdAt text describes
         // exactly the instant used for the certificates.
         var created=DateTimeOffset.FromUnixTimeSeconds(DateTimeOffset.UtcNow.ToUnixTimeSeconds()); var expires=created.AddDays(365);
-        using(var casa=new RSACng(3072)) using(var serverKey=new RSACng(2048)) {
-            var ca=new CertificateRequest(new X500DistinguishedName("CN=GarriRex "+serverId+" CA"),casa,HashAlgorithmName.SHA256,RSASignaturePadding.Pkcs1);
+        using(var caKey=new RSACng(3072)) using(var serverKey=new RSACng(2048)) {
+            var ca=new CertificateRequest(new X500DistinguishedName("CN=GarriRex "+serverId+" CA"),caKey,HashAlgorithmName.SHA256,RSASignaturePadding.Pkcs1);
             // Marks the certificate as a CA with path length zero, so it can sign server
             // certificates but no further authorities.
             ca.CertificateExtensions.Add(new X509BasicConstraintsExtension(true,true,0,true));
@@ -65,7 +65,7 @@ internal static class Certificates {
                 // Clears the top bit so the DER serial is positive and sets the low bit so the
                 // first byte is never zero; 0xFF becomes 0x7F and 0x80 becomes 0x01.
                 serial[0]=(byte)(serial[0]&127|1);
-                using(X509Certificate2 serverCert=server.Create(caCert.SubjectName,X509SignatureGenerator.CreateForRSA(casa,RSASignaturePadding.Pkcs1),created.AddMinutes(-5),expires,serial))
+                using(X509Certificate2 serverCert=server.Create(caCert.SubjectName,X509SignatureGenerator.CreateForRSA(caKey,RSASignaturePadding.Pkcs1),created.AddMinutes(-5),expires,serial))
                 {
                     byte[] cer=caCert.Export(X509ContentType.Cert);
                     // expiresAt is read back from the issued certificate rather than computed,
@@ -74,7 +74,7 @@ internal static class Certificates {
                     // Validates the connection before any file is written, so an invalid record
                     // never reaches disk.
                     connection.Validate(false);
-                    byte[] key=Der.PrivateKey((RSA)serverKey);
+                    byte[] key=Der.PrivateKey(serverKey);
                     try {
                         using(var store=new PrivateDirectory(directory)) {
                             store.Write("ca.cer",cer);
