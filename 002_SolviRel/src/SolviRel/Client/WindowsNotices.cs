@@ -50,8 +50,6 @@ sealed class WindowsNotices : IDisposable {
 
     internal void Clear() { foreach (var tag in icons.Keys.ToList()) Remove(tag); }
 
-    internal static string Quote(string text) { return GarriRex.Arguments.Quote(text); }
-
     public void Dispose() { Clear(); }
 }
 }
