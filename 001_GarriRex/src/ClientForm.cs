@@ -49,7 +49,7 @@ namespace GarriRex {
           // Trust is added, and its record saved through the callback, before any host contact, so
           // a failed probe still leaves the ownership record that Revoke needs to remove the
           // certificate.
-          if(addTrust) message=Trust.Add(new CurrentUserTrustStore(new Action<Action>(ConfirmOnUi)),connection,state.trust,Product.Sid,true,delegate{record.Save(state);});
+          if(addTrust) message=Trust.Add(new CurrentUserTrustStore(ConfirmOnUi),connection,state.trust,Product.Sid,true,delegate{record.Save(state);});
           ReportProgress("正在连接公司主机……");
           // Status is saved as pending before the probe; a crash or failure mid-check leaves
           // pending rather than an earlier verified state.
@@ -78,7 +78,7 @@ namespace GarriRex {
           // Entry and trust removal are attempted independently, so a failure in one never skips
           // the other; both results are reported together.
           try{output.Add(ClientEntry.Remove(connection,state,desktop,delegate{record.Save(state);}));}catch(Exception entryFailure){failures.Add("入口撤销未完成："+entryFailure.Message);}
-          try{output.Add(Trust.Remove(new CurrentUserTrustStore(new Action<Action>(ConfirmOnUi)),connection,state.trust,Product.Sid,delegate{record.Save(state);}));}catch(Exception trustFailure){failures.Add("信任撤销未完成："+trustFailure.Message);}
+          try{output.Add(Trust.Remove(new CurrentUserTrustStore(ConfirmOnUi),connection,state.trust,Product.Sid,delegate{record.Save(state);}));}catch(Exception trustFailure){failures.Add("信任撤销未完成："+trustFailure.Message);}
           state.connectionStatus=failures.Count==0?"revoked-or-preserved-preexisting":"revocation-partial";record.Save(state);
           return String.Join("\r\n",output.Concat(failures))+"\r\n没有删除浏览器配置或任何草稿。";
         }});

@@ -125,8 +125,7 @@ internal class WizardForm : Form
         Output.ForeColor = SystemColors.WindowText;
         try
         {
-            var output = Output;
-            output.Text = await Task.Run(action);
+            Output.Text = await Task.Run(action);
         }
         catch (Exception exception)
         {
