@@ -53,7 +53,7 @@ namespace GarriRex {
   /// The consent prompt defaults to "No". The extra sync warning is dropped only on a first setup
   /// with no LAN, no recovery data and no journal.
   /// </summary>
-  async System.Threading.Tasks.Task Enable(){if(!beginner&&(!drafts.Checked||!firewall.Checked||!trust.Checked)){Output.Text="请先逐项确认草稿/主机停止、防火墙授权以及主机当前用户证书信任。";return;}var selected=beginner?office?.choice:(adapter.SelectedItem as InterfaceChoice);bool includeDomain=beginner?(office!=null&&office.identity.category==GarriRexHost.DomainProfile):domain.Checked;var chosenShare=beginner?null:share.Text;if(beginner){var name=office==null?"原来的办公室连接":office.name;bool config=firstSetup&&status!=null&&!status.lanEnabled&&!status.recoveryAvailable&&state==null;if(MessageBox.Show(this,OfficeConsent(name,config),"确认办公网络",MessageBoxButtons.YesNo,MessageBoxIcon.Question,MessageBoxDefaultButton.Button2)!=DialogResult.Yes)return;}
+  async System.Threading.Tasks.Task Enable(){if(!beginner&&(!drafts.Checked||!firewall.Checked||!trust.Checked)){Output.Text="请先逐项确认草稿/主机停止、防火墙授权以及主机当前用户证书信任。";return;}var selected=beginner?office?.choice:(adapter.SelectedItem as InterfaceChoice);bool includeDomain=beginner?(office!=null&&office.identity.category==GarriRexHost.DomainProfile):domain.Checked;var chosenShare=beginner?null:share.Text;if(beginner){var name=office==null?"原来的办公室连接":office.name;bool firstTime=firstSetup&&status!=null&&!status.lanEnabled&&!status.recoveryAvailable&&state==null;if(MessageBox.Show(this,OfficeConsent(name,firstTime),"确认办公网络",MessageBoxButtons.YesNo,MessageBoxIcon.Question,MessageBoxDefaultButton.Button2)!=DialogResult.Yes)return;}
    // A host that is already LAN-enabled or holds recovery data, with no live journal here, has no
    // ownership record this wizard can prove. Enabling is refused so foreign rules or trust are
    // never adopted.
@@ -87,7 +87,7 @@ namespace GarriRex {
     // Disabling goes ahead only if the journal on disk still equals the state loaded in this Run.
     // The consents are the check boxes, or the confirmation box in the simple window; Disable
     // skips what an earlier attempt finished, so a half-finished disable can be retried.
-    using(var journal=new RecordFile(HostState.JournalDirectory(status.configFile),"state.json")){var current=journal.Read();if(current==null||Json.Encode(Json.Decode<HostState>(current,64*1024),128*1024)!=Json.Encode(state,128*1024))throw new System.IO.IOException("另一向导窗口已更新归属记录；请刷新后重试，未覆盖。");var resumed=state;HostWorkflow.Disable(resumed,new WindowsHostEffects(core,new CurrentUserTrustStore(ConfirmOnUi)),beginner||drafts.Checked,beginner||(firewall.Checked&&trust.Checked),()=>{journal.Save(state);ReportProgress(PhaseText(state.phase));});}
+    using(var journal=new RecordFile(HostState.JournalDirectory(status.configFile),"state.json")){var current=journal.Read();if(current==null||Json.Encode(Json.Decode<HostState>(current,64*1024),128*1024)!=Json.Encode(state,128*1024))throw new System.IO.IOException("另一向导窗口已更新归属记录；请刷新后重试，未覆盖。");HostWorkflow.Disable(state,new WindowsHostEffects(core,new CurrentUserTrustStore(ConfirmOnUi)),beginner||drafts.Checked,beginner||(firewall.Checked&&trust.Checked),()=>{journal.Save(state);ReportProgress(PhaseText(state.phase));});}
     status=core.Status();if(HostWorkflow.ResumeExitCode(status,state)!=0)throw new System.IO.IOException("恢复后回读状态不完整，主机将保持停止，请刷新核对。\r\n"+state.Summary());ExitCode=0;return beginner?"同事连接已关闭，返回软件可继续在这台电脑记账。":state.Summary()+"\r\n\r\n请关闭返回主机。员工电脑的证书/入口需用各自接入工具撤销；预先存在的信任与规则会保留。";});Display();}
  }
 }
