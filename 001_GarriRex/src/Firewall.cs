@@ -80,8 +80,8 @@ internal sealed class WindowsNetworkGate : INetworkGate {
                                     // stops rather than opening the rule.
                                     int category = (int)network.GetCategory();
                                     if (category == 0) throw new IOException("所选网卡属于“公用网络”。请确认这是可信的办公室网络，再到 Windows 网络设置中将其改为“专用网络”。");
-                                    if (category == 2 && !plan.includeDomain) throw new IOException("所选网卡是域网络，请先勾选“同时允许公司域网络”。");
-                                    if (category != 1 && category != 2) throw new IOException("无法确认所选网卡属于专用/域网络，已停止。");
+                                    if (category == GarriRexHost.DomainProfile && !plan.includeDomain) throw new IOException("所选网卡是域网络，请先勾选“同时允许公司域网络”。");
+                                    if (category != 1 && category != GarriRexHost.DomainProfile) throw new IOException("无法确认所选网卡属于专用/域网络，已停止。");
                                     sawTarget = true;
                                 } finally { Marshal.FinalReleaseComObject(connection); }
                             }
